@@ -230,12 +230,18 @@ static int make_dirs(const char *path)
 	return stat(path, &st) || !S_ISDIR(st.st_mode);
 }
 
+/* Where the job with that handle is linked in the list (a null link when there is none). */
+static job **slot(int handle)
+{
+	job **p = &jobs;
+	while (*p && (*p)->handle != handle)
+		p = &(*p)->next;
+	return p;
+}
+
 static job *find(int handle)
 {
-	job *j = jobs;
-	while (j && j->handle != handle)
-		j = j->next;
-	return j;
+	return *slot(handle);
 }
 
 static double since(struct timeval *t)
@@ -525,10 +531,8 @@ int GridDown_CreateJobExV2(int *handle, const char *nation, const char *account)
 int GridDown_DestroyJob(int handle)
 {
 	LOCK;
-	job **p = &jobs, *j;
-	while (*p && (*p)->handle != handle)
-		p = &(*p)->next;
-	if ((j = *p))
+	job **p = slot(handle), *j = *p;
+	if (j)
 		*p = j->next;
 	UNLOCK;
 	if (j)
