@@ -192,7 +192,7 @@ namespace Brateto
 						if (eGDX_RESULT.OK != GridDownloadDll.GetEngineUpdateInitializeData(ref stData))
 							return;
 
-						OnEngineUpdateInitialized(ref stData);
+						OnEngineUpdateInitialized?.Invoke(ref stData);
 					}
 					break;
 				case eGDX_CALLBACK_MSG.ENGINE_UPDATE_PROGRESS:
@@ -202,16 +202,14 @@ namespace Brateto
 						if (eGDX_RESULT.OK != GridDownloadDll.GetEngineUpdateProgressData(ref stData))
 							return;
 
-						OnEngineUpdateProgress(ref stData);
+						OnEngineUpdateProgress?.Invoke(ref stData);
 					}
 					break;
 				case eGDX_CALLBACK_MSG.ENGINE_UPDATE_COMPLETE:
-					if (OnEngineUpdateCompleted != null)
-						OnEngineUpdateCompleted();
+					OnEngineUpdateCompleted?.Invoke();
 					break;
 				case eGDX_CALLBACK_MSG.ENGINE_UPDATE_FAIL:
-					if (OnEngineUpdateFailed != null)
-						OnEngineUpdateFailed();
+					OnEngineUpdateFailed?.Invoke();
 					break;
 				case eGDX_CALLBACK_MSG.JOB_INITIALIZE:
 					if (OnJobInitialized != null)
@@ -220,7 +218,7 @@ namespace Brateto
 						if (eGDX_RESULT.OK != GridDownloadDll.GetJobInitializeData(a_hGridJob, ref stData))
 							return;
 
-						OnJobInitialized(a_hGridJob, ref stData);
+						OnJobInitialized?.Invoke(a_hGridJob, ref stData);
 					}
 					break;
 				case eGDX_CALLBACK_MSG.JOB_PROGRESS:
@@ -230,7 +228,7 @@ namespace Brateto
 						if (eGDX_RESULT.OK != GridDownloadDll.GetJobProgressDataEx(a_hGridJob, ref stData))
 							return;
 
-						OnJobProgress(a_hGridJob, ref stData);
+						OnJobProgress?.Invoke(a_hGridJob, ref stData);
 					}
 					break;
 				case eGDX_CALLBACK_MSG.JOB_FILE_COMPLETE:
@@ -240,7 +238,7 @@ namespace Brateto
 						if (eGDX_RESULT.OK != GridDownloadDll.GetJobFileCompleteData(a_hGridJob, ref stData))
 							return;
 
-						OnJobFileCompleted(a_hGridJob, ref stData);
+						OnJobFileCompleted?.Invoke(a_hGridJob, ref stData);
 					}
 					break;
 				case eGDX_CALLBACK_MSG.JOB_COMPLETE:
@@ -250,7 +248,7 @@ namespace Brateto
 						if (eGDX_RESULT.OK != GridDownloadDll.GetJobCompleteData(a_hGridJob, ref stData))
 							return;
 
-						OnJobCompleted(a_hGridJob, ref stData);
+						OnJobCompleted?.Invoke(a_hGridJob, ref stData);
 					}
 					break;
 				case eGDX_CALLBACK_MSG.JOB_ERROR:
@@ -269,11 +267,13 @@ namespace Brateto
 						{
 							// The buffer is allocated here and must be freed on this same path,
 							// after the string has been copied out.
-							stDataDll.DetailInfo = Marshal.AllocCoTaskMem(hErrorBufLen);
+							stDataDll.DetailInfo = Marshal.AllocCoTaskMem(hErrorBufLen + 1);
+							Marshal.Copy(new byte[hErrorBufLen + 1], 0, stDataDll.DetailInfo, hErrorBufLen + 1);
 							GridDownloadDll.GetJobErrorData(a_hGridJob, ref stDataDll);
 
-							// The text is read as a null-terminated ANSI string, so the length
-							// reported by the engine must include room for the terminator.
+							// The text is read as a null-terminated ANSI string. The buffer is zeroed
+							// with one byte past the reported length, so the text ends inside it even
+							// when the engine writes no terminator, and a failed fetch reads as empty.
 							stData.DetailInfo = Marshal.PtrToStringAnsi(stDataDll.DetailInfo);
 
 							Marshal.FreeCoTaskMem(stDataDll.DetailInfo);
@@ -288,14 +288,15 @@ namespace Brateto
 
 						stData.ErrorType = stDataDll.ErrorType;
 
-						OnJobError(a_hGridJob, ref stData);
+						OnJobError?.Invoke(a_hGridJob, ref stData);
 					}
 					break;
 				// With no handler attached, the resume request is answered automatically: resume,
 				// and apply the choice to every file.
 				case eGDX_CALLBACK_MSG.RESUME:
-					if (OnJobRequestResume != null)
-						OnJobRequestResume(a_hGridJob);
+					JobRequestResumeDelegate hRequestResume = OnJobRequestResume;
+					if (hRequestResume != null)
+						hRequestResume(a_hGridJob);
 					else
 						SetResume(a_hGridJob, true, true);
 					break;
@@ -313,7 +314,11 @@ namespace Brateto
 							// The cast to int limits the blob to int.MaxValue bytes; a larger
 							// reported size would overflow the cast.
 							stDollData.Buffer = Marshal.AllocCoTaskMem((int)stDollData.TotalSize);
-							GridDownloadDll.GetDownloadData(ref stDollData);
+							if (eGDX_RESULT.OK != GridDownloadDll.GetDownloadData(ref stDollData))
+							{
+								Marshal.FreeCoTaskMem(stDollData.Buffer);
+								return;
+							}
 						}
 
 						ST_GDX_DOWNLOAD_DATA stData = new ST_GDX_DOWNLOAD_DATA();
@@ -329,12 +334,11 @@ namespace Brateto
 						// pointer does nothing.
 						Marshal.FreeCoTaskMem(stDollData.Buffer);
 
-						OnDataDownloadCompleted(ref stData);
+						OnDataDownloadCompleted?.Invoke(ref stData);
 					}
 					break;
 				case eGDX_CALLBACK_MSG.DATA_DOWNLOAD_FAIL:
-					if (OnDataDownloadFailed != null)
-						OnDataDownloadFailed();
+					OnDataDownloadFailed?.Invoke();
 					break;
 				case eGDX_CALLBACK_MSG.DATA_DOWNLOAD_PROGRESS:
 					if (OnDataDownloadProgress != null)
@@ -343,10 +347,9 @@ namespace Brateto
 						if (eGDX_RESULT.OK != GridDownloadDll.GetDownloadDataProgress(ref stData))
 							return;
 
-						// This repeats the outer null check, which guards against a handler being
-						// removed while the progress data is being fetched.
-						if (OnDataDownloadProgress != null)
-							OnDataDownloadProgress(ref stData);
+						// The handler is read once at the call, so one removed while the progress
+						// data is being fetched is not invoked as null.
+						OnDataDownloadProgress?.Invoke(ref stData);
 					}
 					break;
 				case eGDX_CALLBACK_MSG.FILESIZECHECK_COMPLETE:
@@ -356,20 +359,17 @@ namespace Brateto
 						// The result is ignored, so a failed query reports a total of 0.
 						GridDownloadDll.GetCheckedFileTotalSize(ref TotalSize);
 
-						OnFileSizeCheckCompleted(TotalSize);
+						OnFileSizeCheckCompleted?.Invoke(TotalSize);
 					}
 					break;
 				case eGDX_CALLBACK_MSG.FILESIZECHECK_FAIL:
-					if (OnFileSizeCheckFailed != null)
-						OnFileSizeCheckFailed();
+					OnFileSizeCheckFailed?.Invoke();
 					break;
 				case eGDX_CALLBACK_MSG.ENGINE_DIRCREATE_FAIL:
-					if (OnEngineUpdateCreateDirFailed != null)
-						OnEngineUpdateCreateDirFailed();
+					OnEngineUpdateCreateDirFailed?.Invoke();
 					break;
 				case eGDX_CALLBACK_MSG.DOWNLOAD_DIRCREATE_FAIL:
-					if (OnCreateDirFailed != null)
-						OnCreateDirFailed();
+					OnCreateDirFailed?.Invoke();
 					break;
 			}
 		}
