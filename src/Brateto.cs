@@ -303,36 +303,36 @@ namespace Brateto
 				case eGDX_CALLBACK_MSG.DATA_DOWNLOAD_COMPLETE:
 					if (OnDataDownloadCompleted != null)
 					{
-						ST_GDX_DOWNLOAD_DATA_DLL stDollData = new ST_GDX_DOWNLOAD_DATA_DLL();
+						ST_GDX_DOWNLOAD_DATA_DLL stDllData = new ST_GDX_DOWNLOAD_DATA_DLL();
 
 						// The returned result is not checked, so TotalSize stays 0 if the call
 						// fails; that gives an empty buffer, and the handler is still invoked.
-						GridDownloadDll.GetDownloadDataLen(ref stDollData.TotalSize);
+						GridDownloadDll.GetDownloadDataLen(ref stDllData.TotalSize);
 
-						if (0 < stDollData.TotalSize)
+						if (0 < stDllData.TotalSize)
 						{
 							// The cast to int limits the blob to int.MaxValue bytes; a larger
 							// reported size would overflow the cast.
-							stDollData.Buffer = Marshal.AllocCoTaskMem((int)stDollData.TotalSize);
-							if (eGDX_RESULT.OK != GridDownloadDll.GetDownloadData(ref stDollData))
+							stDllData.Buffer = Marshal.AllocCoTaskMem((int)stDllData.TotalSize);
+							if (eGDX_RESULT.OK != GridDownloadDll.GetDownloadData(ref stDllData))
 							{
-								Marshal.FreeCoTaskMem(stDollData.Buffer);
+								Marshal.FreeCoTaskMem(stDllData.Buffer);
 								return;
 							}
 						}
 
 						ST_GDX_DOWNLOAD_DATA stData = new ST_GDX_DOWNLOAD_DATA();
 
-						stData.TotalSize = stDollData.TotalSize;
+						stData.TotalSize = stDllData.TotalSize;
 						// The array is always allocated, so handlers receive an empty array rather
 						// than null when the size is 0.
 						stData.Buffer = new byte[stData.TotalSize];
 						if (0 < stData.TotalSize)
-							Marshal.Copy(stDollData.Buffer, stData.Buffer, 0, (int)stData.TotalSize);
+							Marshal.Copy(stDllData.Buffer, stData.Buffer, 0, (int)stData.TotalSize);
 
 						// When the size is 0, Buffer is still IntPtr.Zero, and freeing a null
 						// pointer does nothing.
-						Marshal.FreeCoTaskMem(stDollData.Buffer);
+						Marshal.FreeCoTaskMem(stDllData.Buffer);
 
 						OnDataDownloadCompleted?.Invoke(ref stData);
 					}
