@@ -143,7 +143,7 @@ namespace Brateto
 		/// </summary>
 		public static eGDX_RESULT StopStop(int a_hJob)
 		{
-			return GridDownloadDll.StopStop(a_hJob);
+			return GridDownloadDll.StopJob(a_hJob);
 		}
 
 		public static eGDX_RESULT DeleteFiles(int a_hJob, bool a_bDeleteCompleted)
@@ -429,7 +429,7 @@ namespace Brateto
 		public static extern eGDX_RESULT StartJob(int a_hJob, bool a_bUseUpload);
 
 		[DllImport(dll_path, CallingConvention = CallingConvention.Cdecl, EntryPoint = "GridDown_StopJob")]
-		public static extern eGDX_RESULT StopStop(int a_hJob);
+		public static extern eGDX_RESULT StopJob(int a_hJob);
 
 		[DllImport(dll_path, CallingConvention = CallingConvention.Cdecl, EntryPoint = "GridDown_DeleteFiles")]
 		public static extern eGDX_RESULT DeleteFiles(int a_hJob, bool a_bDeleteCompleted);
