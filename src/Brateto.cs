@@ -258,17 +258,17 @@ namespace Brateto
 
 						ST_GDX_JOB_ERROR_DLL stDataDll = new ST_GDX_JOB_ERROR_DLL();
 
-						int hErrorBufLen = 0;
+						int nErrorBufLen = 0;
 
 						// The detail text is fetched in two steps: first its length, then the data
 						// into a buffer of that size. When the length call fails or reports zero,
 						// no buffer is allocated and the detail becomes an empty string.
-						if (eGDX_RESULT.OK == GridDownloadDll.GetJobErrorDetailLen(a_hGridJob, ref hErrorBufLen) && 0 < hErrorBufLen)
+						if (eGDX_RESULT.OK == GridDownloadDll.GetJobErrorDetailLen(a_hGridJob, ref nErrorBufLen) && 0 < nErrorBufLen)
 						{
 							// The buffer is allocated here and must be freed on this same path,
 							// after the string has been copied out.
-							stDataDll.DetailInfo = Marshal.AllocCoTaskMem(hErrorBufLen + 1);
-							Marshal.Copy(new byte[hErrorBufLen + 1], 0, stDataDll.DetailInfo, hErrorBufLen + 1);
+							stDataDll.DetailInfo = Marshal.AllocCoTaskMem(nErrorBufLen + 1);
+							Marshal.Copy(new byte[nErrorBufLen + 1], 0, stDataDll.DetailInfo, nErrorBufLen + 1);
 							GridDownloadDll.GetJobErrorData(a_hGridJob, ref stDataDll);
 
 							// The text is read as a null-terminated ANSI string. The buffer is zeroed
@@ -378,7 +378,7 @@ namespace Brateto
 	internal class GridDownloadDll
 	{
 		#region  Callback Delegate
-		public delegate void GridCallback(eGDX_CALLBACK_MSG a_eMsg, int a_pGridJob, int a_pUserData);
+		public delegate void GridCallback(eGDX_CALLBACK_MSG a_eMsg, int a_hGridJob, int a_pUserData);
 		#endregion
 
 		/// <summary>
@@ -435,7 +435,7 @@ namespace Brateto
 		public static extern eGDX_RESULT DeleteFiles(int a_hJob, bool a_bDeleteCompleted);
 
 		[DllImport(dll_path, CallingConvention = CallingConvention.Cdecl, EntryPoint = "GridDown_GetRemainderSize")]
-		public static extern eGDX_RESULT GetRemainderSize(int a_hJob, ref long a_nRemainerSize);
+		public static extern eGDX_RESULT GetRemainderSize(int a_hJob, ref long a_nRemainderSize);
 
 		[DllImport(dll_path, CallingConvention = CallingConvention.Cdecl, EntryPoint = "GridDown_AddFileSizeCheck")]
 		public static extern eGDX_RESULT AddFileSizeCheck([MarshalAs(UnmanagedType.AnsiBStr)] string a_szURL);
